@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+using Microsoft.FlightSimulator.SimConnect;
+using System.IO.Ports;
+
+namespace SimControlPanel
+{
+    /// <summary>
+    /// This GROUP is declared inside the SimControlPanel namespace, so it is a separate type from
+    /// the global GROUP below.
+    /// </summary>
+    enum GROUP
+    {
+        PRIORITY_HIGHEST = 1
+    }
+}
