@@ -12,4 +12,14 @@ namespace SimControlPanel
     {
         PRIORITY_HIGHEST = 1
     }
+
+    static class Program
+    {
+        [System.STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
+        }
+    }
 }
