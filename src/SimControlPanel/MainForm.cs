@@ -832,6 +832,7 @@ namespace SimControlPanel
 
         private void button1_Click_1(object sender, EventArgs e)
         {
+            new MobiFlightTestForm(command => simManager.MobiflightBridge?.SendMobiflightCommand(command)).Show();
         }
 
         private void buttonCopyOutput_Click(object sender, EventArgs e)
