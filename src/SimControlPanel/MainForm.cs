@@ -343,7 +343,7 @@ namespace SimControlPanel
             {
                 try
                 {
-                    while (port.BytesToRead > 0)
+                    while (port.BytesToRead > 0 && serialBuffers.ContainsKey(port))
                     {
                         char c = (char)port.ReadChar();
                         var buffer = serialBuffers[port];
@@ -381,9 +381,8 @@ namespace SimControlPanel
 
         /// <summary>
         /// A reply containing "SIM-PANEL" registers the port as a device, marks it valid so the
-        /// identify timeout keeps it open, and switches it to the line-based device handler. A
-        /// second SIM-PANEL line on the same port before the handler swap would add a duplicate
-        /// device.
+        /// identify timeout keeps it open, and switches it to the line-based device handler. Its
+        /// ident buffer is dropped, so the temporary handler stops reading at the next byte.
         /// </summary>
         private void HandleSerialLine(SerialPort port, string line)
         {
@@ -405,6 +404,7 @@ namespace SimControlPanel
 
                 // The swap must happen before "get_labels" is written, so the label reply is
                 // parsed by DevicePort_DataReceived and not by the ident buffer.
+                serialBuffers.Remove(port);
                 port.DataReceived -= Port_DataReceived; // Unhook pending previous handler
                 port.DataReceived += DevicePort_DataReceived; // Hook the new one
                 port.WriteLine("get_labels");
