@@ -26,7 +26,7 @@ namespace SimLink
         private readonly ListBox buttonList;
         private readonly CheckBox activeColor;
         private readonly Timer followTimer;
-        private int followedIndex = -2;
+        private int followedIndex = -1;
 
         public CustomizeLightingForm(MainForm.SimPanelDevice device)
         {
