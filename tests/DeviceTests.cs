@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -45,6 +46,23 @@ namespace SimControlPanel.Tests
 
             h.Press("COM7", 1);
             Assert.True(Harness.WaitFor(() => h.Log.Contains("EID: 1, State: 0")), h.Log);
+        });
+
+        [Fact]
+        public void ClosingStopsReadingTheDevices() => Harness.Run(h =>
+        {
+            h.AddPanel("COM7");
+            h.AddPanel("COM9", "--device-id", "99");
+            h.Start();
+            Assert.True(Harness.WaitFor(() => h.Find<Panel>("panelDevices").Controls.Count == 2), h.Log);
+            var ports = h.Find<Panel>("panelDevices").Controls.Cast<Control>()
+                .Select(t => ((MainForm.SimPanelDevice)t.Controls.OfType<Button>().Single().Tag).Port).ToList();
+
+            h.Form.Close();
+            h.Press("COM7", 1);
+            h.Press("COM9", 1);
+            Thread.Sleep(500);
+            Assert.True(Assert.Single(ports, p => p.IsOpen).BytesToRead > 0);
         });
     }
 }

@@ -754,6 +754,7 @@ namespace SimControlPanel
         /// </summary>
         protected override async void OnFormClosing(FormClosingEventArgs e)
         {
+            isShuttingDown = true;
             bool hadClosingErrors = false;
 
             foreach (var device in connectedDevices)
