@@ -14,6 +14,7 @@ using System.Drawing.Drawing2D;
 using System.Management;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using SimLink;
 using System.Runtime.InteropServices.ComTypes;
 
@@ -42,7 +43,7 @@ namespace SimControlPanel
         private SimConnect simConnect;
         private const int WM_USER_SIMCONNECT = 0x0402;
         private readonly Dictionary<SerialPort, bool> pendingPorts = new();
-        private readonly Dictionary<SerialPort, StringBuilder> serialBuffers = new();
+        private readonly ConcurrentDictionary<SerialPort, StringBuilder> serialBuffers = new();
         private System.Windows.Forms.Timer identifyTimeoutTimer = null!;
         private System.Windows.Forms.Timer simConnectRetryTimer = null!;
         private volatile bool isShuttingDown = false;
@@ -201,10 +202,11 @@ namespace SimControlPanel
 
         /// <summary>
         /// Polls every 3 s until SimConnect reports connected. A new timer is created on each call,
-        /// including every disconnect callback.
+        /// including every disconnect callback, and the previous one is disposed.
         /// </summary>
         private void StartSimConnectRetry()
         {
+            simConnectRetryTimer?.Dispose();
             simConnectRetryTimer = new System.Windows.Forms.Timer { Interval = 3000 };
             simConnectRetryTimer.Tick += (s, e) =>
             {
@@ -399,12 +401,12 @@ namespace SimControlPanel
                     DeviceID = devID,
                     Capabilities = caps
                 };
-                connectedDevices.Add(device);
+                lock (connectedDevices) connectedDevices.Add(device);
                 pendingPorts[port] = true;  // Mark this port as valid
 
                 // The swap must happen before "get_labels" is written, so the label reply is
                 // parsed by DevicePort_DataReceived and not by the ident buffer.
-                serialBuffers.Remove(port);
+                serialBuffers.TryRemove(port, out _);
                 port.DataReceived -= Port_DataReceived; // Unhook pending previous handler
                 port.DataReceived += DevicePort_DataReceived; // Hook the new one
                 port.WriteLine("get_labels");
@@ -472,7 +474,8 @@ namespace SimControlPanel
 
             if (sender is SerialPort port)
             {
-                var device = connectedDevices.FirstOrDefault(d => d.Port == port);
+                SimPanelDevice device;
+                lock (connectedDevices) device = connectedDevices.FirstOrDefault(d => d.Port == port);
                 if (device == null) return;
 
                 try
@@ -723,7 +726,7 @@ namespace SimControlPanel
             
             if (sender is Button button && button.Tag is SimPanelDevice device)
             {
-                var configForm = new SimLink.CustomizeLightingForm(device);
+                using var configForm = new SimLink.CustomizeLightingForm(device);
                 configForm.ShowDialog();
             }
         }
@@ -738,11 +741,11 @@ namespace SimControlPanel
             if (simManager != null && simManager.IsConnected)
             {
                 simManager.SendFuelPumpToggle();
-                textBoxOutput.AppendText("? Sent FUEL_PUMP_TOGGLE command via SimManager\\r\\n");
+                textBoxOutput.AppendText("? Sent FUEL_PUMP_TOGGLE command via SimManager\r\n");
             }
             else
             {
-                textBoxOutput.AppendText("? SimConnect not initialized\\r\\n");
+                textBoxOutput.AppendText("? SimConnect not initialized\r\n");
             }
         }
 
@@ -786,7 +789,7 @@ namespace SimControlPanel
 
             // The list is cleared only after the loop, so the foreach is never enumerating a
             // changing collection across the awaits.
-            connectedDevices.Clear();
+            lock (connectedDevices) connectedDevices.Clear();
 
             if (hadClosingErrors)
             {
@@ -1121,7 +1124,7 @@ namespace SimControlPanel
                 {
                     var rect = this.ClientRectangle;
                     int radius = this.CornerRadius;
-                    var path = new GraphicsPath();
+                    using var path = new GraphicsPath();
                     path.AddArc(rect.X, rect.Y, radius, radius, 180, 90);
                     path.AddArc(rect.Right - radius, rect.Y, radius, radius, 270, 90);
                     path.AddArc(rect.Right - radius, rect.Bottom - radius, radius, radius, 0, 90);
