@@ -1,7 +1,4 @@
-using System;
 using System.Runtime.InteropServices;
-using Microsoft.FlightSimulator.SimConnect;
-using System.Windows.Forms;
 
 public struct SIM_STRING
 {

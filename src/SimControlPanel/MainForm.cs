@@ -1,22 +1,18 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using System.Net.Http;
-using System.Text.Json;
 using System.IO.Ports;
 using System.Drawing;
 using System.Text;
 using Microsoft.FlightSimulator.SimConnect;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
 using System.Drawing.Drawing2D;
 using System.Management;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using SimLink;
-using System.Runtime.InteropServices.ComTypes;
 
 
 namespace SimControlPanel

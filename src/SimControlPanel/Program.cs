@@ -1,6 +1,4 @@
 using System.Windows.Forms;
-using Microsoft.FlightSimulator.SimConnect;
-using System.IO.Ports;
 
 namespace SimControlPanel
 {
