@@ -30,17 +30,17 @@ namespace SimControlPanel.Tests
         public void SendTransmitsTheNamedEventWithItsValue() => Harness.Run(h =>
         {
             h.Start();
-            h.Find<TextBox>("SENDVALUE").Text = "STROBES_ON";
-            h.Find<TextBox>("SValue").Text = "1";
-            Click(h, "button3");
+            h.Find<TextBox>("textBoxEventName").Text = "STROBES_ON";
+            h.Find<TextBox>("textBoxEventValue").Text = "1";
+            Click(h, "buttonSendEvent");
             Assert.Contains("[sim] STROBES_ON 1 0 0 0 0", h.SimOutput);
 
-            h.Find<TextBox>("SENDVALUE").Text = "NOT_AN_EVENT";
-            Click(h, "button3");
+            h.Find<TextBox>("textBoxEventName").Text = "NOT_AN_EVENT";
+            Click(h, "buttonSendEvent");
             Assert.DoesNotContain("NOT_AN_EVENT", h.SimOutput);
 
-            h.Find<TextBox>("SValue").Text = "-1";
-            Assert.Equal("Please enter a valid event name and numeric value.", Harness.MessageBoxText(() => Click(h, "button3")));
+            h.Find<TextBox>("textBoxEventValue").Text = "-1";
+            Assert.Equal("Please enter a valid event name and numeric value.", Harness.MessageBoxText(() => Click(h, "buttonSendEvent")));
         });
 
         [Fact]
@@ -65,7 +65,7 @@ namespace SimControlPanel.Tests
         public void MobiflightTesterSendsOverTheCommandChannel() => Harness.Run(h =>
         {
             h.Start();
-            Click(h, "button1");
+            Click(h, "buttonMobiflight");
             var tester = Assert.Single(Application.OpenForms.OfType<MobiFlightTestForm>());
             var ping = h.Find<Button>(tester, b => b.Text == "MF.Ping");
             Assert.Equal("MF.Ping", Harness.MessageBoxText(ping.PerformClick));
@@ -77,7 +77,7 @@ namespace SimControlPanel.Tests
         public void AircraftTitleIsShown() => Harness.Run(h =>
         {
             h.Start();
-            var requestTitle = typeof(MainForm).GetMethod("button2_Click", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var requestTitle = typeof(MainForm).GetMethod("buttonAircraftTitle_Click", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             Assert.Equal("Cessna 172 Skyhawk", Harness.MessageBoxText(() => requestTitle.Invoke(h.Form, new object[] { null, EventArgs.Empty })));
         });
     }

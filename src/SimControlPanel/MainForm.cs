@@ -51,12 +51,12 @@ namespace SimControlPanel
         private Button reconnectButton;
         private Panel panelDevices;
         private PictureBox pictureBox1;
-        private Panel panel1;
-        private Label label1;
-        private TextBox SENDVALUE;
-        private Button button3;
-        private TextBox SValue;
-        private Button button1;
+        private Panel panelDevicesHeader;
+        private Label labelConnectedDevices;
+        private TextBox textBoxEventName;
+        private Button buttonSendEvent;
+        private TextBox textBoxEventValue;
+        private Button buttonMobiflight;
         private Label labelVersion;
         private Button buttonCopyOutput;
 
@@ -811,18 +811,18 @@ namespace SimControlPanel
         }
 
 
-        private void button2_Click(object sender, EventArgs e)
+        private void buttonAircraftTitle_Click(object sender, EventArgs e)
         {
             simManager.RequestAircraftTitle();
         }
 
-        private void button3_Click(object sender, EventArgs e)
+        private void buttonSendEvent_Click(object sender, EventArgs e)
         {
             // Sends the event name with the value parsed as a uint. A negative or non-numeric
             // value fails TryParse and shows the prompt.
-            if (!string.IsNullOrWhiteSpace(this.SENDVALUE.Text) && UInt32.TryParse(this.SValue.Text, out uint parsedValue))
+            if (!string.IsNullOrWhiteSpace(this.textBoxEventName.Text) && UInt32.TryParse(this.textBoxEventValue.Text, out uint parsedValue))
             {
-                simManager.HandleSimPanelEvent(this.SENDVALUE.Text, parsedValue, 0, 0, 0, 0);
+                simManager.HandleSimPanelEvent(this.textBoxEventName.Text, parsedValue, 0, 0, 0, 0);
             }
             else
             {
@@ -830,7 +830,7 @@ namespace SimControlPanel
             }
         }
 
-        private void button1_Click_1(object sender, EventArgs e)
+        private void buttonMobiflight_Click(object sender, EventArgs e)
         {
             new MobiFlightTestForm(command => simManager.MobiflightBridge?.SendMobiflightCommand(command)).Show();
         }
@@ -868,16 +868,16 @@ namespace SimControlPanel
             this.reconnectButton = new Button();
             this.panelDevices = new Panel();
             this.pictureBox1 = new PictureBox();
-            this.panel1 = new Panel();
-            this.label1 = new Label();
-            this.SENDVALUE = new TextBox();
-            this.button3 = new Button();
-            this.SValue = new TextBox();
-            this.button1 = new Button();
+            this.panelDevicesHeader = new Panel();
+            this.labelConnectedDevices = new Label();
+            this.textBoxEventName = new TextBox();
+            this.buttonSendEvent = new Button();
+            this.textBoxEventValue = new TextBox();
+            this.buttonMobiflight = new Button();
             this.labelVersion = new Label();
             this.buttonCopyOutput = new Button();
             ((System.ComponentModel.ISupportInitialize)this.pictureBox1).BeginInit();
-            this.panel1.SuspendLayout();
+            this.panelDevicesHeader.SuspendLayout();
             this.SuspendLayout();
             // 
             // textBoxOutput
@@ -952,63 +952,63 @@ namespace SimControlPanel
             this.pictureBox1.TabIndex = 12;
             this.pictureBox1.TabStop = false;
             // 
-            // panel1
+            // panelDevicesHeader
             // 
-            this.panel1.BackColor = Color.FromArgb(43, 43, 43);
-            this.panel1.Controls.Add(this.label1);
-            this.panel1.Location = new Point(0, 117);
-            this.panel1.Name = "panel1";
-            this.panel1.Size = new Size(538, 30);
-            this.panel1.TabIndex = 13;
+            this.panelDevicesHeader.BackColor = Color.FromArgb(43, 43, 43);
+            this.panelDevicesHeader.Controls.Add(this.labelConnectedDevices);
+            this.panelDevicesHeader.Location = new Point(0, 117);
+            this.panelDevicesHeader.Name = "panelDevicesHeader";
+            this.panelDevicesHeader.Size = new Size(538, 30);
+            this.panelDevicesHeader.TabIndex = 13;
             // 
-            // label1
+            // labelConnectedDevices
             // 
-            this.label1.AutoSize = true;
-            this.label1.Font = new Font("Segoe UI", 11.25F, FontStyle.Bold, GraphicsUnit.Point, 0);
-            this.label1.ForeColor = SystemColors.ControlLight;
-            this.label1.Location = new Point(26, 6);
-            this.label1.Name = "label1";
-            this.label1.Size = new Size(140, 20);
-            this.label1.TabIndex = 0;
-            this.label1.Text = "Connected Devices";
+            this.labelConnectedDevices.AutoSize = true;
+            this.labelConnectedDevices.Font = new Font("Segoe UI", 11.25F, FontStyle.Bold, GraphicsUnit.Point, 0);
+            this.labelConnectedDevices.ForeColor = SystemColors.ControlLight;
+            this.labelConnectedDevices.Location = new Point(26, 6);
+            this.labelConnectedDevices.Name = "labelConnectedDevices";
+            this.labelConnectedDevices.Size = new Size(140, 20);
+            this.labelConnectedDevices.TabIndex = 0;
+            this.labelConnectedDevices.Text = "Connected Devices";
             // 
-            // SENDVALUE
+            // textBoxEventName
             // 
-            this.SENDVALUE.Location = new Point(12, 389);
-            this.SENDVALUE.Name = "SENDVALUE";
-            this.SENDVALUE.Size = new Size(355, 23);
-            this.SENDVALUE.TabIndex = 16;
-            this.SENDVALUE.Visible = false;
+            this.textBoxEventName.Location = new Point(12, 389);
+            this.textBoxEventName.Name = "textBoxEventName";
+            this.textBoxEventName.Size = new Size(355, 23);
+            this.textBoxEventName.TabIndex = 16;
+            this.textBoxEventName.Visible = false;
             // 
-            // button3
+            // buttonSendEvent
             // 
-            this.button3.Location = new Point(441, 389);
-            this.button3.Name = "button3";
-            this.button3.Size = new Size(73, 23);
-            this.button3.TabIndex = 17;
-            this.button3.Text = "SEND";
-            this.button3.UseVisualStyleBackColor = true;
-            this.button3.Visible = false;
-            this.button3.Click += new EventHandler(this.button3_Click);
+            this.buttonSendEvent.Location = new Point(441, 389);
+            this.buttonSendEvent.Name = "buttonSendEvent";
+            this.buttonSendEvent.Size = new Size(73, 23);
+            this.buttonSendEvent.TabIndex = 17;
+            this.buttonSendEvent.Text = "SEND";
+            this.buttonSendEvent.UseVisualStyleBackColor = true;
+            this.buttonSendEvent.Visible = false;
+            this.buttonSendEvent.Click += new EventHandler(this.buttonSendEvent_Click);
             // 
-            // SValue
+            // textBoxEventValue
             // 
-            this.SValue.Location = new Point(375, 389);
-            this.SValue.Name = "SValue";
-            this.SValue.Size = new Size(60, 23);
-            this.SValue.TabIndex = 18;
-            this.SValue.Visible = false;
+            this.textBoxEventValue.Location = new Point(375, 389);
+            this.textBoxEventValue.Name = "textBoxEventValue";
+            this.textBoxEventValue.Size = new Size(60, 23);
+            this.textBoxEventValue.TabIndex = 18;
+            this.textBoxEventValue.Visible = false;
             // 
-            // button1
+            // buttonMobiflight
             // 
-            this.button1.Location = new Point(12, 360);
-            this.button1.Name = "button1";
-            this.button1.Size = new Size(75, 23);
-            this.button1.TabIndex = 19;
-            this.button1.Text = "Mobiflight";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Visible = false;
-            this.button1.Click += new EventHandler(this.button1_Click_1);
+            this.buttonMobiflight.Location = new Point(12, 360);
+            this.buttonMobiflight.Name = "buttonMobiflight";
+            this.buttonMobiflight.Size = new Size(75, 23);
+            this.buttonMobiflight.TabIndex = 19;
+            this.buttonMobiflight.Text = "Mobiflight";
+            this.buttonMobiflight.UseVisualStyleBackColor = true;
+            this.buttonMobiflight.Visible = false;
+            this.buttonMobiflight.Click += new EventHandler(this.buttonMobiflight_Click);
             // 
             // labelVersion
             // 
@@ -1038,16 +1038,16 @@ namespace SimControlPanel
             this.BackColor = Color.Black;
             this.ClientSize = new Size(538, 533);
             this.Controls.Add(this.labelVersion);
-            this.Controls.Add(this.panel1);
+            this.Controls.Add(this.panelDevicesHeader);
             this.Controls.Add(this.pictureBox1);
             this.Controls.Add(this.panelDevices);
             this.Controls.Add(this.buttonFuelPump);
             this.Controls.Add(this.statusLabel);
             this.Controls.Add(this.reconnectButton);
-            this.Controls.Add(this.SValue);
-            this.Controls.Add(this.button3);
-            this.Controls.Add(this.SENDVALUE);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.textBoxEventValue);
+            this.Controls.Add(this.buttonSendEvent);
+            this.Controls.Add(this.textBoxEventName);
+            this.Controls.Add(this.buttonMobiflight);
             this.Controls.Add(this.textBoxOutput);
             this.Controls.Add(this.buttonCopyOutput);
             this.FormBorderStyle = FormBorderStyle.None;
@@ -1058,8 +1058,8 @@ namespace SimControlPanel
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "SIM-LINK Control Panel";
             ((System.ComponentModel.ISupportInitialize)this.pictureBox1).EndInit();
-            this.panel1.ResumeLayout(false);
-            this.panel1.PerformLayout();
+            this.panelDevicesHeader.ResumeLayout(false);
+            this.panelDevicesHeader.PerformLayout();
             this.ResumeLayout(false);
             this.PerformLayout();
         }
