@@ -79,7 +79,7 @@ namespace SimControlPanel
 
 
 
-        private bool isPaneDevicesExpanded = true;                     // Track collapse state
+        private bool isPanelDevicesExpanded = true;                    // Track collapse state
         private readonly int expandedHeight = 357;                     // Original 
         private readonly int collapsedHeight = 240;                    // Compact view shows 3 rows
         private int lastPressedIndex = -1;
@@ -133,8 +133,8 @@ namespace SimControlPanel
             // the form see this before the focused control does.
             if (e.Control && e.Alt && e.KeyCode == Keys.L)
             {
-                isPaneDevicesExpanded = !isPaneDevicesExpanded;
-                panelDevices.Height = isPaneDevicesExpanded ? expandedHeight : collapsedHeight;
+                isPanelDevicesExpanded = !isPanelDevicesExpanded;
+                panelDevices.Height = isPanelDevicesExpanded ? expandedHeight : collapsedHeight;
             }
         }
 
@@ -262,7 +262,7 @@ namespace SimControlPanel
             return ports;
         }
 
-        private List<string> GetSimPanelPorts2()
+        private List<string> GetSimPanelPortsWithoutLogging()
         {
             var ports = new List<string>();
 

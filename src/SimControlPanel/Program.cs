@@ -4,7 +4,7 @@ namespace SimControlPanel
 {
     /// <summary>
     /// This GROUP is declared inside the SimControlPanel namespace, so it is a separate type from
-    /// the global GROUP below.
+    /// the global GROUP in FlightSimIntegration.cs.
     /// </summary>
     enum GROUP
     {
